@@ -112,10 +112,10 @@ namespace HunterAcademy.Update
                 foreach (var chunk in file.Chunks)
                 {
                     // An unpacked chunk must be stored at exactly its size. A packed chunk's
-                    // stored size may not be smaller than its unpacked size.
+                    // stored size may not exceed its unpacked size.
                     if (chunk == null || !ValidHash(chunk.Hash) || chunk.Size < 1 ||
                         chunk.Size > UpdateFeed.MaxChunkSize || chunk.StoredSize < 1 ||
-                        (chunk.Packed ? chunk.StoredSize < chunk.Size : chunk.StoredSize != chunk.Size))
+                        (chunk.Packed ? chunk.StoredSize > chunk.Size : chunk.StoredSize != chunk.Size))
                     {
                         throw new InvalidDataException("版本清单含无效的数据块");
                     }

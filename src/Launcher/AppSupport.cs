@@ -283,11 +283,11 @@ namespace HunterAcademy.Update.Launcher
 
         public static string Normalize(string path)
         {
-            path = path.Trim().Replace('/', '\\');
+            path = path.Trim().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
             // GetFullPath alone would turn " a\x" or "folder" into something the
             // user never entered, and C: into the process working directory.
-            if (path.Length < 3 || !Path.IsPathRooted(path) ||
-                (!path.StartsWith(@"\\", StringComparison.Ordinal) && (path[1] != ':' || path[2] != '\\')))
+            if (path.Length < 3 || !Path.IsPathRooted(path) || (Path.DirectorySeparatorChar == '\\' &&
+                !path.StartsWith(@"\\", StringComparison.Ordinal) && (path[1] != ':' || path[2] != '\\')))
             {
                 throw new ArgumentException("请输入完整的安装路径，例如 D:\\Games\\猎魔学院");
             }
@@ -296,7 +296,7 @@ namespace HunterAcademy.Update.Launcher
             string root = Path.GetPathRoot(full);
             // The root keeps its trailing backslash ("D:\" stays "D:\", since "D:" alone would
             // mean the current directory on that drive). Any other path loses it.
-            return full.Length == root.Length ? full : full.TrimEnd('\\');
+            return full.Length == root.Length ? full : full.TrimEnd(Path.DirectorySeparatorChar);
         }
 
         /// <summary>
