@@ -1,6 +1,6 @@
 /*
  * Drives LauncherForm the way its controls do: the path box and the play button, against the
- * stand-in update server. Each test runs on its own UI thread and pumps the form's messages.
+ * stand-in update server. The forms run on one UI thread, which pumps their messages while waiting.
  */
 using System;
 using System.Collections.Concurrent;
@@ -9,6 +9,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using HunterAcademy.Update.Launcher;
 using Xunit;
@@ -106,12 +107,12 @@ namespace HunterAcademy.Update.Tests
         }
 
         [Fact]
-        public void PlayStartsTheInstalledGameInItsVersionFolder()
+        public async Task PlayStartsTheInstalledGameInItsVersionFolder()
         {
             using (StandInSite site = new StandInSite())
             {
                 LocalInstall install = new LocalInstall(Path.Combine(site.Dir, "launcher", "猎魔学院"));
-                new UpdateSession(install, site.Remote, new Progress<UpdateProgress>(), "").RunAsync(false).Wait();
+                await new UpdateSession(install, site.Remote, new Progress<UpdateProgress>(), "").RunAsync(false);
                 string exe = install.GamePath(install.Load(), UpdateFeed.GameExecutable);
                 Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
 
