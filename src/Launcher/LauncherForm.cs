@@ -280,7 +280,7 @@ namespace HunterAcademy.Update.Launcher
 
             try
             {
-                string exe = _install.GamePath(_state, "HunterAcademy.exe");
+                string exe = _install.GamePath(_state, UpdateFeed.GameExecutable);
                 // Started directly with the version folder as working directory; the launcher
                 // closes only if the start succeeded.
                 Process.Start(new ProcessStartInfo(exe)

@@ -176,7 +176,7 @@ namespace HunterAcademy.Update.Launcher
         // denied exclusive open is how a new update learns about a live old one.
         public bool IsGameRunning(string folder)
         {
-            string exe = Native(VersionDir(folder), "HunterAcademy.exe");
+            string exe = Native(VersionDir(folder), UpdateFeed.GameExecutable);
             // A missing executable counts as not running, so a folder without it can be cleaned.
             if (!File.Exists(exe))
             {
