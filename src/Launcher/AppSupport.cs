@@ -186,7 +186,7 @@ namespace HunterAcademy.Update.Launcher
                 return ("有文件被拒绝访问", "请选择有写入权限的普通游戏目录");
             if (FileRetry.IsTransient(ex))
                 return ("有文件被其他程序占用", "请确认游戏已完全退出，稍后点「修复游戏文件」重试");
-            return (ex.Message, (string)null);
+            return (ex.Message, null);
         }
     }
 

@@ -237,9 +237,7 @@ namespace HunterAcademy.Update.Launcher
         /// </summary>
         private void ShowError(Exception ex)
         {
-            ValueTuple<string, string> description = ErrorReport.Describe(ex);
-            string title = description.Item1;
-            string detail = description.Item2;
+            (string title, string detail) = ErrorReport.Describe(ex);
             if (_state != null)
             {
                 ShowDone("没能更新：" + title, detail ?? "可以先进入游戏，但联机需要最新版本");
