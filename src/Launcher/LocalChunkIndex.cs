@@ -12,11 +12,8 @@ namespace HunterAcademy.Update.Launcher
 {
     internal sealed class LocalChunkIndex
     {
-        /// <summary>
-        /// Value holds the file path, the byte offset within it, and the chunk length.
-        /// </summary>
-        private readonly Dictionary<string, ValueTuple<string, long, int>> _map
-            = new Dictionary<string, ValueTuple<string, long, int>>();
+        private readonly Dictionary<string, (string Path, long Offset, int Length)> _map
+            = new Dictionary<string, (string Path, long Offset, int Length)>();
 
         public LocalChunkIndex(LocalInstall install, InstalledState installed)
         {
@@ -33,7 +30,7 @@ namespace HunterAcademy.Update.Launcher
                     // bytes.
                     if (!_map.ContainsKey(chunk.Hash))
                     {
-                        _map[chunk.Hash] = new ValueTuple<string, long, int>(path, offset, chunk.Size);
+                        _map[chunk.Hash] = (path, offset, chunk.Size);
                     }
                     // Offsets are running sums: chunks of 4096, 4096 and 1000 bytes start at 0,
                     // 4096 and 8192.
@@ -46,20 +43,20 @@ namespace HunterAcademy.Update.Launcher
 
         public byte[] TryRead(string hash)
         {
-            ValueTuple<string, long, int> where;
+            (string Path, long Offset, int Length) where;
             if (!_map.TryGetValue(hash, out where))
             {
                 return null;
             }
             try
             {
-                using (FileStream stream = File.OpenRead(where.Item1))
+                using (FileStream stream = File.OpenRead(where.Path))
                 {
                     // A file shorter than the recorded range returns null rather than a partial
                     // chunk.
-                    if (stream.Length < where.Item2 + where.Item3) return null;
-                    stream.Position = where.Item2;
-                    byte[] data = new byte[where.Item3];
+                    if (stream.Length < where.Offset + where.Length) return null;
+                    stream.Position = where.Offset;
+                    byte[] data = new byte[where.Length];
                     int total = 0;
                     // Read may return fewer bytes than asked, so it loops; a zero read means the
                     // file ended early.
