@@ -8,6 +8,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 
 namespace HunterAcademy.Update.Launcher
 {
@@ -85,7 +86,7 @@ namespace HunterAcademy.Update.Launcher
 
         private static bool HasEntries(string path)
         {
-            return Directory.Exists(path) && System.Linq.Enumerable.Any(Directory.EnumerateFileSystemEntries(path));
+            return Directory.Exists(path) && Directory.EnumerateFileSystemEntries(path).Any();
         }
 
         /// <summary>
