@@ -33,10 +33,9 @@ namespace HunterAcademy.Update
         public const string GameExecutable = "HunterAcademy.exe";
 
         /// <summary>
-        /// Upper bound on a chunk's unpacked size (4 * 1024 * 1024 bytes), enforced per chunk in
-        /// ValidateManifest.
+        /// Upper bound on a chunk's unpacked size, enforced per chunk in ValidateManifest.
         /// </summary>
-        public const int MaxChunkSize = 4194304;
+        public const int MaxChunkSize = 4 * 1024 * 1024;
 
         // Upper bound for the metadata blobs named by the channel. A tampered
         // channel could otherwise claim Int64.MaxValue.
@@ -161,7 +160,7 @@ namespace HunterAcademy.Update
                 .All(part => part.Length > 0 && part.Length <= 255 &&
                              part[part.Length - 1] != '.' && part[part.Length - 1] != ' ' &&
                              !part.Any(ch => ch < 32 || "\\:<>|?*\"".IndexOf(ch) >= 0) &&
-                             Device.IsMatch(part.Split('.')[0].TrimEnd(' ')) == false);
+                             !Device.IsMatch(part.Split('.')[0].TrimEnd(' ')));
         }
     }
 
